@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.NetworkInformation;
@@ -11,6 +14,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
+using Microsoft.Win32;
 
 namespace PrireTo.Windows;
 
@@ -20,6 +24,257 @@ internal sealed record RegionItem(string Code, string Label)
     /// Lets list controls show the label while the item keeps the code.
     /// </summary>
     public override string ToString() => Label;
+}
+
+internal sealed class LoginResponse
+{
+    public string? Token { get; set; }
+    public LoginCustomer? Customer { get; set; }
+}
+
+internal sealed class LoginCustomer
+{
+    public string? Username { get; set; }
+}
+
+internal sealed class RegionsResponse
+{
+    public List<RegionInfo> Regions { get; set; } = [];
+}
+
+internal sealed class RegionInfo
+{
+    public string? Code { get; set; }
+    public string? Label { get; set; }
+    public string? Name { get; set; }
+}
+
+internal sealed class AppVersionResponse
+{
+    public string? Platform { get; set; }
+    public string? LatestVersion { get; set; }
+    public int? LatestVersionCode { get; set; }
+    public string? Notes { get; set; }
+    public string? DownloadUrl { get; set; }
+    public string? ApkUrl { get; set; }
+}
+
+internal sealed class ConnectResponse
+{
+    public long SessionId { get; set; }
+    public VpnProfile? Vpn { get; set; }
+}
+
+internal sealed class VpnProfile
+{
+    public string? Protocol { get; set; }
+
+    /// <summary>
+    /// The tunnel configuration text that VpnEngine installs.
+    /// </summary>
+    public string? Config { get; set; }
+}
+
+internal static class PrireToConfig
+{
+    /// <summary>
+    /// The panel's base URLs in order, from PRIRETO_API_URLS (separated by ';'). Read on every
+    /// call; unset, the list is empty.
+    /// </summary>
+    public static string[] ApiBaseUrls => (Environment.GetEnvironmentVariable("PRIRETO_API_URLS") ?? "")
+        .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+
+    public static string WireGuardPath => Environment.GetEnvironmentVariable("PRIRETO_WIREGUARD") is { Length: > 0 } path
+        ? path
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WireGuard", "wireguard.exe");
+}
+
+internal sealed class AppSettings
+{
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+
+    public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PrireTo");
+    private static string FilePath => Path.Combine(Folder, "settings.json");
+
+    public string ResellerCode { get; set; } = "";
+    public string Username { get; set; } = "";
+    public string Password { get; set; } = "";
+    public bool RememberLogin { get; set; }
+    public string Token { get; set; } = "";
+    public long SessionId { get; set; }
+    public string LastRegion { get; set; } = "";
+    public bool AutoConnectOnOpen { get; set; }
+    public bool StartWithWindows { get; set; }
+    public string SplitTunnelMode { get; set; } = "all";
+    public List<string> SplitTunnelApps { get; set; } = [];
+    public string DeviceUid { get; set; } = "";
+
+    /// <summary>
+    /// A missing or unreadable file gives defaults. The device id is made once and saved, so the
+    /// panel keeps seeing the same device.
+    /// </summary>
+    public static AppSettings Load()
+    {
+        AppSettings settings;
+        try
+        {
+            settings = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath)) ?? new AppSettings();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            settings = new AppSettings();
+        }
+
+        if (string.IsNullOrWhiteSpace(settings.DeviceUid))
+        {
+            settings.DeviceUid = Guid.NewGuid().ToString("N");
+            settings.Save();
+        }
+        return settings;
+    }
+
+    public void Save()
+    {
+        Directory.CreateDirectory(Folder);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(this, JsonOptions));
+    }
+}
+
+internal static class AppLog
+{
+    /// <summary>
+    /// Appends a timestamped line to the log in the settings folder. Never throws.
+    /// </summary>
+    public static void Write(string message, Exception? error = null)
+    {
+        try
+        {
+            Directory.CreateDirectory(AppSettings.Folder);
+            File.AppendAllText(Path.Combine(AppSettings.Folder, "prireto.log"),
+                $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss} {message}{(error is null ? "" : " | " + error)}{Environment.NewLine}");
+        }
+        catch { }
+    }
+}
+
+internal static class StartupManager
+{
+    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string ValueName = "PrireTo VPN";
+
+    public static bool IsEnabled()
+    {
+        using var key = Registry.CurrentUser.OpenSubKey(RunKey);
+        return key?.GetValue(ValueName) is string;
+    }
+
+    public static void SetEnabled(bool enabled)
+    {
+        using var key = Registry.CurrentUser.CreateSubKey(RunKey);
+        if (enabled) key.SetValue(ValueName, $"\"{Environment.ProcessPath}\"");
+        else key.DeleteValue(ValueName, throwOnMissingValue: false);
+    }
+}
+
+internal static class UpdateManager
+{
+    /// <summary>
+    /// Downloads the update to a new temp folder and starts it: an .exe directly, a .zip after
+    /// extracting it, through the installer inside.
+    /// </summary>
+    public static async Task DownloadAndRunAsync(string? url)
+    {
+        if (string.IsNullOrWhiteSpace(url)) throw new InvalidOperationException("Link de update indisponivel.");
+
+        var folder = Path.Combine(Path.GetTempPath(), "PrireToUpdate", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var file = Path.Combine(folder, Path.GetFileName(new Uri(url).LocalPath));
+        using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) })
+        {
+            await File.WriteAllBytesAsync(file, await http.GetByteArrayAsync(url));
+        }
+
+        if (file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+        {
+            ZipFile.ExtractToDirectory(file, folder);
+            file = Directory.EnumerateFiles(folder, "*.exe", SearchOption.AllDirectories).FirstOrDefault()
+                ?? throw new InvalidOperationException("Instalador nao encontrado no update.");
+        }
+        Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
+    }
+}
+
+internal sealed class VpnEngine
+{
+    private const string TunnelName = "PrireTo";
+    private readonly PrireToApiClient panel = new();
+
+    public string? ActiveProtocol { get; private set; }
+
+    /// <summary>
+    /// Installs the profile as the WireGuard tunnel service, then asks the panel through it. A
+    /// tunnel that can't reach the panel is removed again and fails with "sem internet".
+    /// </summary>
+    public async Task ConnectAsync(ConnectResponse response)
+    {
+        var protocol = response.Vpn?.Protocol ?? "";
+        if (!protocol.Equals("wireguard", StringComparison.OrdinalIgnoreCase))
+        {
+            throw new InvalidOperationException($"Protocolo VPN nao suportado: {protocol}.");
+        }
+        if (string.IsNullOrWhiteSpace(response.Vpn?.Config))
+        {
+            throw new InvalidOperationException("Configuracao VPN vazia.");
+        }
+
+        await DisconnectAsync();
+        Directory.CreateDirectory(AppSettings.Folder);
+        var configPath = Path.Combine(AppSettings.Folder, TunnelName + ".conf");
+        await File.WriteAllTextAsync(configPath, response.Vpn.Config);
+        var (exitCode, output) = await RunWireGuardAsync("/installtunnelservice", configPath);
+        if (exitCode != 0)
+        {
+            throw new InvalidOperationException("Falha ao instalar o tunel WireGuard: " + output);
+        }
+
+        try
+        {
+            await panel.GetRegionsAsync();
+        }
+        catch (InvalidOperationException ex)
+        {
+            await DisconnectAsync();
+            throw new InvalidOperationException("Tunel WireGuard ligado mas sem internet.", ex);
+        }
+        ActiveProtocol = protocol.ToLowerInvariant();
+    }
+
+    /// <summary>
+    /// Removes the tunnel service; none being installed is not an error.
+    /// </summary>
+    public async Task DisconnectAsync()
+    {
+        await RunWireGuardAsync("/uninstalltunnelservice", TunnelName);
+        ActiveProtocol = null;
+    }
+
+    private static async Task<(int ExitCode, string Output)> RunWireGuardAsync(string command, string argument)
+    {
+        var start = new ProcessStartInfo(PrireToConfig.WireGuardPath)
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            CreateNoWindow = true
+        };
+        start.ArgumentList.Add(command);
+        start.ArgumentList.Add(argument);
+        using var process = Process.Start(start) ?? throw new InvalidOperationException("Nao foi possivel iniciar o WireGuard.");
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        return (process.ExitCode, ((await output) + (await error)).Trim());
+    }
 }
 
 internal sealed class PrireToApiClient

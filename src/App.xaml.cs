@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PrireTo.Windows;
+
+public partial class App : Application
+{
+}
