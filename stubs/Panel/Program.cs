@@ -117,7 +117,7 @@ app.MapPost("/app/connect", (AppRequest body, HttpRequest request) =>
         {
             earlier.Open = false;
         }
-        var session = new Session(++lastSessionId, customer, device, region.Code);
+        var session = new Session(++lastSessionId, customer, device);
         sessions[session.Id] = session;
         if (body.ForceRefresh || !deviceKeys.ContainsKey((customer, device))) deviceKeys[(customer, device)] = NewKey();
 
@@ -182,12 +182,11 @@ record Region(string Code, string Label, string Name, bool Available);
 
 record AppVersion(string Platform, string LatestVersion, int LatestVersionCode, string Notes);
 
-class Session(long id, Customer customer, string device, string region)
+class Session(long id, Customer customer, string device)
 {
     public long Id { get; } = id;
     public Customer Customer { get; } = customer;
     public string Device { get; } = device;
-    public string Region { get; } = region;
     public bool Open { get; set; } = true;
     public DateTimeOffset? LastHeartbeat { get; set; }
     public string? ActualProtocol { get; set; }
