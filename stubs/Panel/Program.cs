@@ -108,9 +108,7 @@ app.MapPost("/app/connect", (AppRequest body, HttpRequest request) =>
     lock (gate)
     {
         if (Caller(request) is not ({ } customer, { } device)) return Error(401, "UNAUTHORIZED");
-        var region = body.Region == "auto"
-            ? data.Regions.FirstOrDefault(entry => entry.Available)
-            : data.Regions.FirstOrDefault(entry => entry.Code == body.Region && entry.Available);
+        var region = data.Regions.FirstOrDefault(entry => entry.Available && (body.Region == "auto" || entry.Code == body.Region));
         if (region is null) return Error(503, "VPN_TEMPORARILY_UNAVAILABLE");
 
         foreach (var earlier in sessions.Values.Where(session => session.Customer == customer && session.Device == device))
