@@ -204,7 +204,13 @@ public partial class MainWindow : Window
                 {
                     throw new InvalidOperationException("VPN nao autorizada.");
                 }
-                await vpn.ConnectAsync(response);
+                try { await vpn.ConnectAsync(response); }
+                catch { await SafeDisconnectSessionAsync(response.SessionId); throw; }
+            }
+            catch
+            {
+                await SafeDisconnectSessionAsync(response.SessionId);
+                throw;
             }
             settings.SessionId = response.SessionId;
             settings.LastRegion = region;
@@ -306,7 +312,8 @@ public partial class MainWindow : Window
             throw new InvalidOperationException("VPN nao autorizada.");
         }
 
-        await vpn.ConnectAsync(response);
+        try { await vpn.ConnectAsync(response); }
+        catch { await SafeDisconnectSessionAsync(response.SessionId); throw; }
         settings.SessionId = response.SessionId;
         settings.LastRegion = region;
         settings.Save();

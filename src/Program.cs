@@ -306,7 +306,7 @@ internal sealed class PrireToApiClient
 
     public async Task<LoginResponse> LoginWithCodeAsync(string code, string deviceUid)
     {
-        var response = await PostAsync<LoginResponse>("/login-code", new
+        var response = await PostAsync<LoginResponse>("/app/login-code", new
         {
             code,
             deviceUid,

@@ -60,7 +60,7 @@ app.MapPost("/app/login", (AppRequest body) =>
     }
 });
 
-app.MapPost("/login-code", (AppRequest body) =>
+app.MapPost("/app/login-code", (AppRequest body) =>
 {
     if (!codePattern.IsMatch(body.Code ?? "")) return Error(400, "INVALID_CODE_FORMAT");
     lock (gate)
