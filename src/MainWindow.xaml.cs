@@ -222,7 +222,7 @@ public partial class MainWindow : Window
             ToggleVpnButton.Content = "DESLIGAR";
             await SendConfirmedHeartbeatAsync();
             var protocol = vpn.ActiveProtocol ?? response.Vpn?.Protocol ?? "vpn";
-            SetStatus(true, $"VPN ligada", $"{RegionBox.Text} - {protocol.ToUpperInvariant()}");
+            SetStatus(true, "VPN ligada", $"{RegionBox.Text} - {protocol.ToUpperInvariant()}");
         });
     }
 
@@ -531,7 +531,7 @@ public partial class MainWindow : Window
         return (SplitModeBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "all";
     }
 
-    private async Task RunBusyAsync(System.Windows.Controls.Button button, Func<Task> action)
+    private async Task RunBusyAsync(Button button, Func<Task> action)
     {
         try
         {
